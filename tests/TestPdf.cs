@@ -63,7 +63,7 @@ namespace Mivolix.IO.Imaging.Tests {
 		
 		/// <summary>
 		/// Adds a page listing the images as /Im0, /Im1, ... whose content draws the first
-		/// drawn of them in turn, each on a line of its own.
+		/// `drawn` of them in turn, each "/ImN Do" on a line of its own.
 		/// </summary>
 		public int AddPage(int parent, string mediaBox, int drawn, params int[] images) {
 			int resources = Add("<</XObject<<" + string.Concat(images.Select((id, i) => "/Im" + i + " " + id + " 0 R")) + ">>>>");
