@@ -83,10 +83,11 @@ namespace Mivolix.IO.Imaging
         public void ReadFile(string fileName)
         {
             this.FileName = fileName;
+            images.Clear();
 
             try
             {
-                using (FileStream fs = new FileStream(fileName, FileMode.Open))
+                using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     StreamReader sr = new StreamReader(fs, System.Text.Encoding.ASCII);
                     ReadPDFRoot(fs, sr);
@@ -964,20 +965,24 @@ namespace Mivolix.IO.Imaging
                 throw new InvalidOperationException();
             }
 
-            text = sr.ReadLine();
-            //read xref table length
-            string[] tableInfo = text.Split(new char[0]);
-            if (tableInfo.Length < 2)
-            {
-                throw new InvalidOperationException();
-            }
-
-            int xrefTableLength = int.Parse(tableInfo[1]);
-            for (int i = 0; i < xrefTableLength; i++)
+            do
             {
                 text = sr.ReadLine();
-                objPositionDictionary[i] = long.Parse(text.Split(new char[0])[0]);
-            }
+                //read each subsection's first object id and length
+                string[] tableInfo = text.Split(new char[0]);
+                if (tableInfo.Length < 2)
+                {
+                    throw new InvalidOperationException();
+                }
+
+                int xrefTableStart = int.Parse(tableInfo[0]);
+                int xrefTableLength = int.Parse(tableInfo[1]);
+                for (int i = 0; i < xrefTableLength; i++)
+                {
+                    text = sr.ReadLine();
+                    objPositionDictionary[xrefTableStart + i] = long.Parse(text.Split(new char[0])[0]);
+                }
+            } while (char.IsDigit((char)sr.Peek()));
         }
 
         private static void FindTrailer(StreamReader sr)
@@ -1296,7 +1301,10 @@ namespace Mivolix.IO.Imaging
                 string arrayBody = arrayString.Substring(startIndexOfArray + 1, indexArrayTail - startIndexOfArray - 2).Trim();
                 for (int currentArrayIndex = 0; currentArrayIndex < arrayBody.Length; currentArrayIndex++)
                 {
-                    currentArrayIndex = ReadArrayValue(arrayBody, currentArrayIndex, array);
+                    if (!char.IsWhiteSpace(arrayBody[currentArrayIndex]))
+                    {
+                        currentArrayIndex = ReadArrayValue(arrayBody, currentArrayIndex, array);
+                    }
                 }
 
                 retVal.Value = array;
@@ -1355,10 +1363,9 @@ namespace Mivolix.IO.Imaging
 
         private static int ReadArrayWithArrayBody(string arrayBody, int arrayBodyPosition, PDFArray array)
         {
-            PDFArray newArray = new PDFArray();
-            int newArrayPosition = ReadArrayValue(arrayBody, arrayBodyPosition + 1, newArray);
-            array.Add(newArray);
-            return newArrayPosition;
+            ValueInfo newArray = ReadArrayValue(arrayBody, arrayBodyPosition);
+            array.Add(newArray.Value);
+            return newArray.ValueEndIndex - 1;
         }
 
         private static int ReadStringOrDictionaryArrayBody(string arrayBody, int arrayBodyPosition, PDFArray array)
@@ -1448,7 +1455,7 @@ namespace Mivolix.IO.Imaging
             string retStr = arrayBody.Substring(startIndex, currentArrayIndex - startIndex);
             if (!string.IsNullOrEmpty(retStr))
             {
-                int value = int.Parse(retStr);
+                int value = (int)Math.Round(double.Parse(retStr, CultureInfo.InvariantCulture));
                 array.Add(value);
             }
 

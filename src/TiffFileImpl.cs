@@ -4,7 +4,7 @@ using System.IO;
 namespace Mivolix.IO.Imaging {
 	
 	enum TiffCompression : int {
-		IFD_CompressionNone = 0,
+		IFD_CompressionNone = 1,
 		IFD_CompressionG3 = 3,
 		IFD_CompressionG4= 4,
 		IFD_CompressionLZW = 5
@@ -58,7 +58,7 @@ namespace Mivolix.IO.Imaging {
 		public void Open(string fileName) {
 			byte[] tiffHeader = new byte[1024];
 			
-			using(FileStream fs = new FileStream(fileName, FileMode.Open))
+			using(FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 			{
 				fs.Read(tiffHeader, 0, 2);
 				fs.Read(tiffHeader, 0, 2); //TIFF id

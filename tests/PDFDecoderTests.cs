@@ -73,7 +73,13 @@ namespace Mivolix.IO.Imaging.Tests {
 			using (Bitmap bmp = Filled(24, 16, Color.FromArgb(200, 40, 90))) {
 				pdf.SetNode(3, "/Type/Pages", pdf.AddPage(3, "/MediaBox[0 0 612 792]", 1, pdf.AddJpeg(bmp)));
 			}
-			PDFDecoder decoder = Read(pdf);
+			string path = pdf.Save(Path.Combine(dir, "scan.pdf"), "/ID [<0A1B> <2C3D>]");
+			PDFDecoder decoder = new PDFDecoder();
+			// Another reader holding the file open shares it for reading only.
+			using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+				decoder.ReadFile(path);
+			}
+			Assert.Equal(1, decoder.PageCount);
 			
 			IPdfPage page = decoder.GetImage(0);
 			Bitmap result = page.Bitmap;
