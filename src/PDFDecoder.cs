@@ -427,10 +427,10 @@ namespace Mivolix.IO.Imaging
                 {
                     using (MemoryStream texts = new MemoryStream())
                     {
-                        DeflateStream dsDir1 = new DeflateStream(ms, CompressionMode.Decompress);
+                        DeflateStream inflater = new DeflateStream(ms, CompressionMode.Decompress);
                         while (true)
                         {
-                            int readDataSize = dsDir1.Read(buffer, 0, buffer.Length);
+                            int readDataSize = inflater.Read(buffer, 0, buffer.Length);
                             if (readDataSize <= 0)
                             {
                                 break;
@@ -516,24 +516,24 @@ namespace Mivolix.IO.Imaging
                 IPdfPage imTmp;
                 if (editLine.Length > 0 && editLine[0] == '/')
                 { // 通常行でイメージ行だったら
-                    string[] o = editLine.Substring(1).Split(new[] { '\r', '\t', '\n', '\0', '\f', ' ' });
-                    if (o.Length > 0)
+                    string[] tokens = editLine.Substring(1).Split(new[] { '\r', '\t', '\n', '\0', '\f', ' ' });
+                    if (tokens.Length > 0)
                     {
-                        PDFImageInfo imageByPageIndex = images[pageIndex].GetImageByName(o[0]);
-                        if (imageByPageIndex != null)
+                        PDFImageInfo imageByName = images[pageIndex].GetImageByName(tokens[0]);
+                        if (imageByName != null)
                         {
                             if (img == null)
                             {
                                 // 初期値は必ずnullなので最初の一回通ったらあとは通らないIf内容
-                                img = GetImage(imageByPageIndex);
+                                img = GetImage(imageByName);
                             }
-                            else if (imageByPageIndex.SMask > 0 && img != null)
+                            else if (imageByName.SMask > 0 && img != null)
                             {
 
-                                imTmp = GetImage(imageByPageIndex);
+                                imTmp = GetImage(imageByName);
                                 try
                                 {
-                                    var maskPdfImageInfo = images[pageIndex].GetImageByReferenceId(imageByPageIndex.SMask);
+                                    var maskPdfImageInfo = images[pageIndex].GetImageByReferenceId(imageByName.SMask);
                                     IPdfPage maskImage = GetImage(maskPdfImageInfo);
                                     try
                                     {
@@ -612,8 +612,8 @@ namespace Mivolix.IO.Imaging
 
         private void DrawMaskedImage(Graphics g, Bitmap overlayImage, Bitmap maskImage, bool blackIs1)
         {
-            byte color_threshold = 0;
-            byte color_clear = 255;
+            byte transparentAlpha = 0;
+            byte opaqueAlpha = 255;
 
             if (maskImage.PixelFormat != PixelFormat.Format1bppIndexed)
             {
@@ -638,11 +638,11 @@ namespace Mivolix.IO.Imaging
 
                     #region 新maskedImage
                     //overlayImage(original) 高さ
-                    int WHOverlayImage = i * overlayImage.Height / maskedImage.Height;
-                    BitmapData readerBack = overlayImage.LockBits(new Rectangle(0, WHOverlayImage, overlayImage.Width, 1), ImageLockMode.ReadOnly, overlayImage.PixelFormat);
-                    //maskedImage highth
-                    int maskedImageHeight = i * maskImage.Height / maskedImage.Height;
-                    BitmapData readerMask = maskImage.LockBits(new Rectangle(0, maskedImageHeight, maskImage.Width, 1), ImageLockMode.ReadOnly, maskImage.PixelFormat);
+                    int overlayRow = i * overlayImage.Height / maskedImage.Height;
+                    BitmapData readerBack = overlayImage.LockBits(new Rectangle(0, overlayRow, overlayImage.Width, 1), ImageLockMode.ReadOnly, overlayImage.PixelFormat);
+                    //maskImage row
+                    int maskRow = i * maskImage.Height / maskedImage.Height;
+                    BitmapData readerMask = maskImage.LockBits(new Rectangle(0, maskRow, maskImage.Width, 1), ImageLockMode.ReadOnly, maskImage.PixelFormat);
 
                     Marshal.Copy(writer.Scan0, foreColorArray, 0, writer.Stride);
                     Marshal.Copy(readerBack.Scan0, backColorArray, 0, readerBack.Stride);
@@ -657,24 +657,24 @@ namespace Mivolix.IO.Imaging
                     //maskedImage横方向loop
                     for (int j = 0; j < maskedImageWidth; j++)
                     {
-                        int overlayImageWidth = 3 * ((j * nOverlayImageReaderWidth / maskedImageWidth));//3は背景色のピクセル数。アルファは含まず
+                        int overlayPixelIndex = 3 * ((j * nOverlayImageReaderWidth / maskedImageWidth));//3は背景色のピクセル数。アルファは含まず
                         int readerMaskIndex = j * readerMaskWidth / maskedImageWidth;
                         int readerMaskWidthByte = readerMaskIndex / 8;//mask画像（１ビットで２色）を倍算する数
 
                         #region 背景色をrGBAとstride用の配列に格納していく
-                        foreColorArray[j * 4] = backColorArray[overlayImageWidth];
-                        foreColorArray[j * 4 + 1] = backColorArray[overlayImageWidth + 1];
-                        foreColorArray[j * 4 + 2] = backColorArray[overlayImageWidth + 2];
+                        foreColorArray[j * 4] = backColorArray[overlayPixelIndex];
+                        foreColorArray[j * 4 + 1] = backColorArray[overlayPixelIndex + 1];
+                        foreColorArray[j * 4 + 2] = backColorArray[overlayPixelIndex + 2];
                         #endregion
 
                         #region mask処理（対象とするRGBAピクセルでマスク処理を行う）
                         if (((maskLineArray[readerMaskWidthByte] >> (7 - readerMaskIndex % 8)) & 0x01) == 0)
                         {
-                            foreColorArray[j * 4 + 3] = color_threshold;
+                            foreColorArray[j * 4 + 3] = transparentAlpha;
                         }
                         else
                         {
-                            foreColorArray[j * 4 + 3] = color_clear;
+                            foreColorArray[j * 4 + 3] = opaqueAlpha;
                         }
                         #endregion
                     }
@@ -848,15 +848,15 @@ namespace Mivolix.IO.Imaging
         private static int SkipStreamHeader(FileStream fs, int count)
         {
             int c = 0;
-            char[] sssss = { 's', 't', 'r', 'e', 'a', 'm' };
+            char[] streamKeyword = { 's', 't', 'r', 'e', 'a', 'm' };
             while (true)
             {
                 char ch = (char)fs.ReadByte();
-                if (ch == sssss[c])
+                if (ch == streamKeyword[c])
                 {
                     c++;
                 }
-                if (c >= sssss.Length)
+                if (c >= streamKeyword.Length)
                 {
                     break;
                 }
@@ -906,10 +906,10 @@ namespace Mivolix.IO.Imaging
             return nameLength;
         }
 
-        private long GetLength(Reference xPageRef, StreamReader sr, FileStream fs)
+        private long GetLength(Reference lengthRef, StreamReader sr, FileStream fs)
         {
             //Streamで圧縮されたデータを取りに行く
-            long position = this.objPositionDictionary[xPageRef.ReferenceId];
+            long position = this.objPositionDictionary[lengthRef.ReferenceId];
             fs.Seek(position, SeekOrigin.Begin);
             sr.DiscardBufferedData();
 
