@@ -768,7 +768,7 @@ namespace Mivolix.IO.Imaging
         {
             TiffFileImpl tiff = new TiffFileImpl();
             tiff.BitsPerSample = 1;
-            tiff.Compression = 4; // CCITT Group 4
+            tiff.Compression = (int)TiffCompression.IFD_CompressionG4;
             tiff.ImageHeight = pi.ImageHeight;
             tiff.ImageWidth = pi.ImageWidth;
             tiff.SamplesPerPixel = 1;
