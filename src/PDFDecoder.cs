@@ -362,8 +362,7 @@ namespace Mivolix.IO.Imaging
             int count = GetDictionary(sr, builder);
 
             string xObjString = builder.ToString();
-            PdfXObject xObject = new PdfXObject(key, count, (Dictionary<string, object>)GetValue(xObjString, 0), objectId);
-            return xObject;
+            return new PdfXObject(key, count, (Dictionary<string, object>)GetValue(xObjString, 0), objectId);
         }
 
         /// <summary>
@@ -373,9 +372,6 @@ namespace Mivolix.IO.Imaging
         /// <returns></returns>
         private static Size GetPageSize(Dictionary<string, object> pageDictionary)
         {
-            Size SizeInPoint = new Size(0, 0);
-            int width, height;
-            width = height = 0;
             // get page size in point.
             if (pageDictionary.ContainsKey("MediaBox"))
             {
@@ -384,13 +380,10 @@ namespace Mivolix.IO.Imaging
                 int leftBottomY = (int)mediaBox.GetItem(1);
                 int rightTopX = (int)mediaBox.GetItem(2);
                 int rightTopY = (int)mediaBox.GetItem(3);
-                width = rightTopX - leftBottomX;
-                height = rightTopY - leftBottomY;
-
-                return new Size(width, height);
+                return new Size(rightTopX - leftBottomX, rightTopY - leftBottomY);
             }
             //Epsonのは取れない
-            return SizeInPoint;
+            return new Size(0, 0);
         }
 
         private string ReadPageContent(FileStream fs, StreamReader sr, long position, Dictionary<string, object> pageDictionary)
@@ -584,8 +577,7 @@ namespace Mivolix.IO.Imaging
                 return img;
             }
 
-            IPdfPage page = GetImage(xObjResource);
-            return page;
+            return GetImage(xObjResource);
         }
 
         /// <summary>
@@ -605,8 +597,7 @@ namespace Mivolix.IO.Imaging
                 //GDIRelyPdfImageを解放する
                 img.Dispose();
             }
-            img = new PdfPage(imCloned, null);
-            return img;
+            return new PdfPage(imCloned, null);
         }
 
 
@@ -657,7 +648,7 @@ namespace Mivolix.IO.Imaging
                     //maskedImage横方向loop
                     for (int j = 0; j < maskedImageWidth; j++)
                     {
-                        int overlayPixelIndex = 3 * ((j * nOverlayImageReaderWidth / maskedImageWidth));//3は背景色のピクセル数。アルファは含まず
+                        int overlayPixelIndex = 3 * (j * nOverlayImageReaderWidth / maskedImageWidth);//3は背景色のピクセル数。アルファは含まず
                         int readerMaskIndex = j * readerMaskWidth / maskedImageWidth;
                         int readerMaskWidthByte = readerMaskIndex / 8;//mask画像（１ビットで２色）を倍算する数
 
@@ -828,7 +819,7 @@ namespace Mivolix.IO.Imaging
                     Marshal.Copy(rw.Scan0, dump, 0, rw.Stride);
                     for (int j = 0; j < rw.Stride; j++)
                     {
-                        dump[j] = (byte)((dump[j] ^ 0xFF));
+                        dump[j] = (byte)(dump[j] ^ 0xFF);
                     }
                     Marshal.Copy(dump, 0, rw.Scan0, (rw.Width + 7) / 8);
                 }
@@ -915,9 +906,7 @@ namespace Mivolix.IO.Imaging
 
             string LengthString = TrimObjString(GetObjectString(sr));
 
-            int length = (int)GetValue(LengthString, 0);
-
-            return length;
+            return (int)GetValue(LengthString, 0);
         }
 
 
@@ -1020,7 +1009,7 @@ namespace Mivolix.IO.Imaging
                     nest++;
                     if (endIndex >= 0 && nest == 1)
                     {
-                        sb.Append(text.Substring(beginIndex + 2, text.IndexOf(DictionaryBracket_End) - 2 - beginIndex));
+                        sb.Append(text.Substring(beginIndex + 2, endIndex - 2 - beginIndex));
                         break;
                     }
                     else
@@ -1034,7 +1023,7 @@ namespace Mivolix.IO.Imaging
                     {
                         sb.Append(" ");
                         sb.Append(text.Substring(0, endIndex));
-                        break; ;
+                        break;
                     }
                     else
                     {
@@ -1177,8 +1166,7 @@ namespace Mivolix.IO.Imaging
 
         private static ValueInfo ReadArray(string dictionaryString, int valueHead)
         {
-            ValueInfo valueInfo = ReadArrayValue(dictionaryString, valueHead);
-            return valueInfo;
+            return ReadArrayValue(dictionaryString, valueHead);
         }
 
         private static ValueInfo ReadDictionaryOrString(string dictionaryString, int valueHead)
@@ -1266,8 +1254,7 @@ namespace Mivolix.IO.Imaging
             else
             {
                 //referenceValueに数値以外の文字列が存在したらParseErrorになる
-                int val = int.Parse(referenceValue);
-                valueInfo.Value = val;
+                valueInfo.Value = int.Parse(referenceValue);
             }
 
             return valueInfo;
@@ -1455,8 +1442,7 @@ namespace Mivolix.IO.Imaging
             string retStr = arrayBody.Substring(startIndex, currentArrayIndex - startIndex);
             if (!string.IsNullOrEmpty(retStr))
             {
-                int value = (int)Math.Round(double.Parse(retStr, CultureInfo.InvariantCulture));
-                array.Add(value);
+                array.Add((int)Math.Round(double.Parse(retStr, CultureInfo.InvariantCulture)));
             }
 
             return currentArrayIndex;
@@ -1543,8 +1529,7 @@ namespace Mivolix.IO.Imaging
                         int endIndex = valueString.IndexOf('>', valueHead);
                         if (endIndex >= 0)
                         {
-                            string retVal = valueString.Substring(valueHead + 1, endIndex - valueHead - 1);
-                            return retVal;
+                            return valueString.Substring(valueHead + 1, endIndex - valueHead - 1);
                         }
                     }
                 }
@@ -1552,8 +1537,7 @@ namespace Mivolix.IO.Imaging
             }
             else if (valueString[valueHead] == '[')
             {
-                ValueInfo valueInfo = ReadArrayValue(valueString, valueHead);
-                return valueInfo.Value;
+                return ReadArrayValue(valueString, valueHead).Value;
             }
             else if (valueString[valueHead] == '/')
             {
@@ -1580,13 +1564,11 @@ namespace Mivolix.IO.Imaging
             string[] referenceValueBody = value.Split(new char[0]);
             if (referenceValueBody.Length > 2 && referenceValueBody[2] == "R")
             {
-                int id = int.Parse(referenceValueBody[0]);
-                return new Reference(id);
+                return new Reference(int.Parse(referenceValueBody[0]));
             }
             else
             {
-                int result = int.Parse(referenceValueBody[0]);
-                return result;
+                return int.Parse(referenceValueBody[0]);
             }
         }
 
